@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 
 namespace Server.Tests
 {
@@ -23,7 +24,6 @@ namespace Server.Tests
                 RedirectStandardError = true,
             };
             Processo = Process.Start(info)!;
-            Processo.ErrorDataReceived += (_, _) => { };
             Processo.BeginErrorReadLine();
             if (ingresso != null)
             {
@@ -50,6 +50,16 @@ namespace Server.Tests
             {
             }
             return false;
+        }
+
+        /// <summary>
+        /// Connette un client al server su loopback; ogni lettura aspetta al massimo Attesa.
+        /// </summary>
+        public static async Task<TcpClient> Connetti(int porta)
+        {
+            TcpClient client = new TcpClient { NoDelay = true, ReceiveTimeout = (int)Attesa.TotalMilliseconds };
+            await client.ConnectAsync("127.0.0.1", porta).WaitAsync(Attesa);
+            return client;
         }
 
         public void Dispose()

@@ -11,8 +11,7 @@ namespace Server.Tests
             using Avvio server = new Avvio("001_Server", "Server001", "127.0.0.1");
             Assert.True(await server.AttendiRiga("Server avviato"));
 
-            using TcpClient client = new TcpClient { NoDelay = true, ReceiveTimeout = 10000 };
-            await client.ConnectAsync("127.0.0.1", 7896).WaitAsync(Avvio.Attesa);
+            using TcpClient client = await Avvio.Connetti(7896);
             NetworkStream stream = client.GetStream();
 
             Assert.Equal("9", Calcola(stream, "7", "2", "+"));

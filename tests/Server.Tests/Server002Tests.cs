@@ -13,7 +13,7 @@ namespace Server.Tests
             using Avvio server = new Avvio("002_Server", "Server002");
             Assert.True(await server.AttendiRiga("Server avviato"));
 
-            using (TcpClient client = await Connetti())
+            using (TcpClient client = await Avvio.Connetti(1322))
             {
                 NetworkStream stream = client.GetStream();
                 Assert.Equal("[CONNESSO] Scrivi 'exit' per chiudere", Ricevi(stream));
@@ -22,7 +22,7 @@ namespace Server.Tests
                 Assert.Equal("Muori fai schifissimo", Scambia(stream, "/add 2"));
                 Assert.Equal("[ADDIO]", Scambia(stream, "exit"));
             }
-            using (TcpClient secondo = await Connetti())
+            using (TcpClient secondo = await Avvio.Connetti(1322))
             {
                 Assert.Equal("[CONNESSO] Scrivi 'exit' per chiudere", Ricevi(secondo.GetStream()));
             }
@@ -34,7 +34,7 @@ namespace Server.Tests
             using Avvio server = new Avvio("002_Server", "Server002");
             Assert.True(await server.AttendiRiga("Server avviato"));
 
-            using TcpClient client = await Connetti();
+            using TcpClient client = await Avvio.Connetti(1322);
             NetworkStream stream = client.GetStream();
             Ricevi(stream);
 
@@ -61,13 +61,6 @@ namespace Server.Tests
             {
                 occupante.Stop();
             }
-        }
-
-        static async Task<TcpClient> Connetti()
-        {
-            TcpClient client = new TcpClient { ReceiveTimeout = 10000 };
-            await client.ConnectAsync("127.0.0.1", 1322).WaitAsync(Avvio.Attesa);
-            return client;
         }
 
         static string Scambia(NetworkStream stream, string messaggio)
