@@ -1,8 +1,9 @@
 /*
  * Runs a one-client TCP calculator on port 7896 at an address typed on the console. Main accepts
- * one connection and loops forever. Each round reads the first operand, the second operand and the
- * operator with recieveMsg, computes an integer result and writes it back as UTF-8 text with
- * sendMsg. Both helpers share one NetworkStream, so reads must follow the client's send order.
+ * one connection and loops until the client closes. Each round reads the first operand, the second
+ * operand and the operator with recieveMsg, one line each, computes an integer result and writes it
+ * back as UTF-8 text with sendMsg. Both helpers share one NetworkStream, so reads must follow the
+ * client's send order.
  */
 using System;
 using System.Net;
@@ -32,13 +33,17 @@ namespace Server{
             while(true) {
                 
                 string? request = recieveMsg(stream);
+                // null: the client closed, so the session ends.
+                if(request == null) break;
                 // Convert.ToInt32 turns "7" into 7 but throws on text such as "7a".
                 int PrimoNumero = Convert.ToInt32(request);
 
                 string? request2 = recieveMsg(stream);
+                if(request2 == null) break;
                 int SecondoNumero = Convert.ToInt32(request2);
 
                 string? request3 = recieveMsg(stream);
+                if(request3 == null) break;
                 // Convert.ToChar needs exactly one character: "+" works, "++" throws.
                 char Operazione = Convert.ToChar(request3);
 
@@ -53,8 +58,13 @@ namespace Server{
                     case '*': result = PrimoNumero * SecondoNumero;
                         break;
                     // Integer division truncates toward zero, so 7 / 2 gives 3; a zero divisor
-                    // throws DivideByZeroException.
-                    case '/': result = PrimoNumero / SecondoNumero;
+                    // has no result, so the client gets "Risultato non definito".
+                    case '/':
+                        if(SecondoNumero == 0) {
+                            sendMsg("Risultato non definito", stream);
+                            continue;
+                        }
+                        result = PrimoNumero / SecondoNumero;
                         break;
                     // Any other operator sends back 0.
                     default: result = 0;
@@ -83,12 +93,18 @@ namespace Server{
             return sent;
              
         }
-        public static string recieveMsg(NetworkStream stream){
+        public static string? recieveMsg(NetworkStream stream){
             
             byte[] received = new byte[64];
-            // One Read returns at most 64 bytes, and 0 bytes once the client closes, which yields
-            // an empty string.
-            int bytesRead = stream.Read(received, 0, received.Length);
+            // Each message is a line of at most 64 bytes: it reads one byte at a time up to the
+            // '\n', so values sent together or split across reads stay apart. Null once the client
+            // closes with nothing left to read.
+            int bytesRead = 0;
+            while(bytesRead < received.Length && stream.Read(received, bytesRead, 1) == 1) {
+                if(received[bytesRead] == '\n') return Encoding.UTF8.GetString(received, 0, bytesRead).TrimEnd('\r');
+                bytesRead++;
+            }
+            if(bytesRead == 0) return null;
             string? recivedS = Encoding.UTF8.GetString(received, 0, bytesRead);
             return recivedS;
             

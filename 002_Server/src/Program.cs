@@ -62,11 +62,12 @@ namespace Server
                                         sendMsg("[CONNESSO] Scrivi 'exit' per chiudere", stream);
                                         string? line;
                                         // A null from recieveMsg ends the session: the peer
-                                        // closed, a read failed or the read timed out.
+                                        // closed, a read failed, the read timed out or a header
+                                        // held a length that is not valid.
                                         while ((line = recieveMsg(stream)) != null)
                                         {
 
-                                            Console.WriteLine("[Client] " + line, stream);
+                                            Console.WriteLine("[Client] " + line);
                                             // se il client mi manda exit termino la connessione
                                             if (line.Trim().Equals("exit"))
                                             {
@@ -280,15 +281,15 @@ namespace Server
                 // The length is read in this machine's byte order, matching how sendMsg writes it.
                 int MessaggioLunghezza = BitConverter.ToInt32(intestazione, 0);
 
-                // A negative or oversized length gives back a text instead of null, so the caller
-                // handles it like a received message and the session goes on.
-                if (MessaggioLunghezza < 0 || MessaggioLunghezza > LunghezzaMassima) return "Lunghezza non valida";
+                // A negative or oversized length gives null: the body cannot be skipped, so the
+                // session ends instead of reading its bytes as headers.
+                if (MessaggioLunghezza < 0 || MessaggioLunghezza > LunghezzaMassima) return null;
 
                 // A zero length gives an empty buffer; the read below then succeeds at once and an
                 // empty string is returned.
                 byte[] messaggioBuffer = new byte[MessaggioLunghezza];
 
-                if (!leggiByteDaStream(stream, messaggioBuffer, messaggioBuffer.Length)) return "connessione chiusa prima di poter leggere";
+                if (!leggiByteDaStream(stream, messaggioBuffer, messaggioBuffer.Length)) return null;
 
                 return Encoding.UTF8.GetString(messaggioBuffer);
 

@@ -16,6 +16,7 @@ namespace Server.Tests
 
             Assert.Equal("9", Calcola(stream, "7", "2", "+"));
             Assert.Equal("3", Calcola(stream, "7", "2", "/"));
+            Assert.Equal("Risultato non definito", Calcola(stream, "7", "0", "/"));
             Assert.Equal("0", Calcola(stream, "1", "1", "x"));
         }
 
@@ -29,14 +30,10 @@ namespace Server.Tests
             Assert.NotEqual(0, server.Processo.ExitCode);
         }
 
-        // Il server legge ogni parte con una sola Read: una pausa tra gli invii le tiene separate.
+        // Le tre righe partono insieme in una sola scrittura: il server le separa agli a capo.
         static string Calcola(NetworkStream stream, params string[] parti)
         {
-            foreach (string parte in parti)
-            {
-                stream.Write(Encoding.UTF8.GetBytes(parte));
-                Thread.Sleep(200);
-            }
+            stream.Write(Encoding.UTF8.GetBytes(string.Join("\n", parti) + "\n"));
             byte[] risposta = new byte[64];
             int letti = stream.Read(risposta, 0, risposta.Length);
             return Encoding.UTF8.GetString(risposta, 0, letti);

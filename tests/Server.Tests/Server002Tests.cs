@@ -18,6 +18,7 @@ namespace Server.Tests
                 NetworkStream stream = client.GetStream();
                 Assert.Equal("[CONNESSO] Scrivi 'exit' per chiudere", Ricevi(stream));
                 Assert.Equal("[SERVER] Messaggio ricevuto -> ciao", Scambia(stream, "ciao"));
+                Assert.Equal("[SERVER] Messaggio ricevuto -> a{b}", Scambia(stream, "a{b}"));
                 Assert.Equal("5", Scambia(stream, "/add 2 3"));
                 Assert.Equal("Muori fai schifissimo", Scambia(stream, "/add 2"));
                 Assert.Equal("[ADDIO]", Scambia(stream, "exit"));
@@ -34,17 +35,23 @@ namespace Server.Tests
             using Avvio server = new Avvio("002_Server", "Server002");
             Assert.True(await server.AttendiRiga("Server avviato"));
 
-            using TcpClient client = await Avvio.Connetti(1322);
-            NetworkStream stream = client.GetStream();
-            Ricevi(stream);
-
-            stream.Write(BitConverter.GetBytes(-1));
-            Assert.Equal("[SERVER] Messaggio ricevuto -> Lunghezza non valida", Ricevi(stream));
-
-            stream.Write(BitConverter.GetBytes(10));
-            stream.Write(Encoding.UTF8.GetBytes("abc"));
-            client.Client.Shutdown(SocketShutdown.Send);
-            Assert.Equal("[SERVER] Messaggio ricevuto -> connessione chiusa prima di poter leggere", Ricevi(stream));
+            // Read che dà 0 byte: il server ha chiuso la sessione senza rispondere.
+            using (TcpClient client = await Avvio.Connetti(1322))
+            {
+                NetworkStream stream = client.GetStream();
+                Ricevi(stream);
+                stream.Write(BitConverter.GetBytes(-1));
+                Assert.Equal(0, stream.Read(new byte[4]));
+            }
+            using (TcpClient client = await Avvio.Connetti(1322))
+            {
+                NetworkStream stream = client.GetStream();
+                Ricevi(stream);
+                stream.Write(BitConverter.GetBytes(10));
+                stream.Write(Encoding.UTF8.GetBytes("abc"));
+                client.Client.Shutdown(SocketShutdown.Send);
+                Assert.Equal(0, stream.Read(new byte[4]));
+            }
         }
 
         [Fact]
