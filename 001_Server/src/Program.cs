@@ -87,10 +87,9 @@ namespace Server{
         }
         public static string sendMsg(string messaggio, NetworkStream stream){
 
-            string? sent = messaggio;
-            byte[] sentBytes = Encoding.UTF8.GetBytes(sent);
+            byte[] sentBytes = Encoding.UTF8.GetBytes(messaggio);
             stream.Write(sentBytes);
-            return sent;
+            return messaggio;
              
         }
         public static string? recieveMsg(NetworkStream stream){
@@ -105,8 +104,7 @@ namespace Server{
                 bytesRead++;
             }
             if(bytesRead == 0) return null;
-            string? recivedS = Encoding.UTF8.GetString(received, 0, bytesRead);
-            return recivedS;
+            return Encoding.UTF8.GetString(received, 0, bytesRead);
             
         }
     }
